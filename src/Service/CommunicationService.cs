@@ -13,14 +13,6 @@ using Advanced.Data;
 namespace Advanced.Communication.Service
 {
     /// <summary>
-    /// Raised by the wrapper with the inner service's sender passed through, not the wrapper
-    /// itself.
-    /// </summary>
-    public delegate void IdentityReceivedEventHandler(object sender, IdentityReceivedEventArgs e);
-    public delegate void DownloadProgressEventHandler(int percent);
-    public delegate void ProcessMessageEventHandler(object sender, MemoryStream message);
-    public delegate void ConnectionEventHandler(object sender, ConnectionEventArgs e);
-    /// <summary>
     /// Carries only the network id reported by the connected device.
     /// </summary>
     public class IdentityReceivedEventArgs
