@@ -134,6 +134,7 @@ namespace Advanced.Communication.Gateway
                     if (message_in_queue.Count > 0)
                     {
                         message = message_in_queue.Dequeue();
+                        message_count = message_in_queue.Count;
                     }
                     else
                     {
@@ -180,6 +181,7 @@ namespace Advanced.Communication.Gateway
                     lock (message_in_lock)
                     {
                         message_in_queue.Enqueue(packet);
+                        message_count = message_in_queue.Count;
                         StopMessageTimer();
                         retry_count = 0;
                         comms_state = CommunicationState.IDLE;
