@@ -200,7 +200,7 @@ namespace Advanced.Communication.Service
             messageOutQueue.Clear();
 
 
-            comms_channel.CloseConnection();
+            if (comms_channel != null) comms_channel.CloseConnection();
             comms_channel = null;
 
             
