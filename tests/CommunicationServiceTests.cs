@@ -37,12 +37,18 @@ namespace Advanced.Communication.Tests
         }
 
         /// <summary>
-        /// The service lets go of COM3 before socat ends.
+        /// The service lets go of COM3 before socat ends; socat ends even when Disconnect throws.
         /// </summary>
         public void Dispose()
         {
-            service.Disconnect();
-            if (line != null) line.Dispose();
+            try
+            {
+                service.Disconnect();
+            }
+            finally
+            {
+                if (line != null) line.Dispose();
+            }
         }
 
         /// <summary>
