@@ -90,6 +90,18 @@ namespace Advanced.Communication.Tests
         }
 
         [Fact]
+        public void ReplyArrivingBeforeTransmitReturns_IsNotTakenForATimeout()
+        {
+            channel.ReplyDuringTransmit = TestPackets.CommsPacket;
+            channel.IsOpen = true;
+            gateway.AddOutMessage(new TestMessage(TestPackets.Payload, true, 300));
+
+            Assert.Equal(TestPackets.CommsPacket, channel.NextTransmitted());
+            Assert.Equal(TestPackets.CommsProcessed, NextReceived().ToArray());
+            Assert.Null(channel.NextTransmitted(1000));
+        }
+
+        [Fact]
         public void UnansweredMessage_IsSentAgainAfterTimeout_ThenConnectionLostAndNextGoes()
         {
             ManualResetEventSlim lost = new ManualResetEventSlim();

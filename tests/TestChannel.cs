@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Threading;
 using Advanced.Communication.Physical;
 
 namespace Advanced.Communication.Tests
@@ -15,6 +16,12 @@ namespace Advanced.Communication.Tests
 
         public bool IsOpen { get; set; }
 
+        /// <summary>
+        /// When set, each Transmit hands the gateway this reply and returns 100 ms later, as a
+        /// panel that answers while a slow write is still finishing.
+        /// </summary>
+        public byte[] ReplyDuringTransmit { get; set; }
+
         public bool OpenConnection()
         {
             IsOpen = true;
@@ -29,6 +36,12 @@ namespace Advanced.Communication.Tests
         public void Transmit(byte[] data)
         {
             transmitted.Add(data);
+
+            if (ReplyDuringTransmit != null)
+            {
+                Receive(ReplyDuringTransmit);
+                Thread.Sleep(100);
+            }
         }
 
         public void Receive(byte[] data)

@@ -246,8 +246,9 @@ namespace Advanced.Communication.Gateway
                         MemoryStream framed_packet = new MemoryStream();
 
                         protocol.CreatePacket(next_message, ref framed_packet);
-                        comms_channel.Transmit(framed_packet.ToArray());
 
+                        // RECEIVING is set before sending, so a reply processed before Transmit
+                        // returns is not overwritten.
                         if (protocol.ExpectResponse(next_message))
                         {
                             comms_state = CommunicationState.RECEIVING;
@@ -256,6 +257,8 @@ namespace Advanced.Communication.Gateway
                             message_timer.Interval = protocol.GetPacketTimeout(next_message);
                             StartMessageTimer();
                         }
+
+                        comms_channel.Transmit(framed_packet.ToArray());
                     }
                 }
             }
@@ -265,21 +268,31 @@ namespace Advanced.Communication.Gateway
         #region Connection
 
         /// <summary>
-        /// This runs on a thread-pool thread, outside both locks. Example: first timeout sets
-        /// retry_count to 1 and RETRYING; a second timeout resets and raises OnConnectionLost.
+        /// This runs on a thread-pool thread, under message_in_lock as a reply is processed.
+        /// Example: first timeout sets retry_count to 1 and RETRYING; a second timeout resets and
+        /// raises OnConnectionLost.
         /// </summary>
         private void MessageTimeout(object source, System.Timers.ElapsedEventArgs e)
         {
             StopMessageTimer();
 
-            if (retry_count < MAX_MESSAGE_RETRIES)
+            lock (message_in_lock)
             {
-                ++retry_count;
-                comms_state = CommunicationState.RETRYING;
-            }
-            else
-            {
-                ResetConnection();
+                // A reply processed after this call was queued has already set IDLE.
+                if (comms_state != CommunicationState.RECEIVING)
+                {
+                    return;
+                }
+
+                if (retry_count < MAX_MESSAGE_RETRIES)
+                {
+                    ++retry_count;
+                    comms_state = CommunicationState.RETRYING;
+                }
+                else
+                {
+                    ResetConnection();
+                }
             }
         }
 
@@ -321,17 +334,20 @@ namespace Advanced.Communication.Gateway
         }
 
         /// <summary>
-        /// The timer is neither stopped nor disposed here.
+        /// The timer is stopped here, so no OnConnectionLost follows.
         /// </summary>
         public void Dispose()
         {
             Disconnect();
+            StopMessageTimer();
 
             message_out_queue.Clear();
             message_in_queue.Clear();
 
-            // Clearing the field stops further RequestStop calls from closing the channel. Worker
-            // threads still running may reach comms_channel.IsOpen.
+            // Clearing the field stops further RequestStop calls from closing the channel. The
+            // comms thread, the only one that reads it, has ended first.
+            comms_thread.Join();
+            if (comms_channel != null) comms_channel.OnRxReceived -= CommsChannelOnRxReceived;
             comms_channel = null;
         }
         #endregion
