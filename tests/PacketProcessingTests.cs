@@ -42,7 +42,7 @@ namespace Advanced.Communication.Tests
         }
 
         [Fact]
-        public void IsValid_ChecksCommsWithDataCrc_AndNetworkWithCCITTCrc()
+        public void IsValid_ChecksCommsWithDataCrc_AndNetworkWithCCITTCrc_AndRefusesShortPacket()
         {
             PacketProcessing processing = new PacketProcessing();
 
@@ -50,6 +50,7 @@ namespace Advanced.Communication.Tests
             Assert.False(processing.IsValid(Unframed(processing, TestPackets.CommsPacket), PacketProcessing.FrameType.NetworkFrame));
             Assert.True(processing.IsValid(Unframed(processing, TestPackets.NetworkPacket), PacketProcessing.FrameType.NetworkFrame));
             Assert.False(processing.IsValid(Unframed(processing, TestPackets.Damaged(TestPackets.NetworkPacket)), PacketProcessing.FrameType.NetworkFrame));
+            Assert.False(processing.IsValid(Unframed(processing, new byte[] { 0xFB, 0x01, 0xFD }), PacketProcessing.FrameType.NetworkFrame));
         }
 
         [Fact]

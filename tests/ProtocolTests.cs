@@ -51,7 +51,7 @@ namespace Advanced.Communication.Tests
 
         [Theory]
         [MemberData(nameof(Protocols))]
-        public void PacketAfterNoise_IsFoundRemovedAndProcessedToPayloadWithCrc_DamagedOneIsRefused(IProtocol protocol, byte[] packet, byte[] processed)
+        public void PacketAfterNoise_IsFoundRemovedAndProcessedToPayloadWithCrc_DamagedOrShortOneIsRefused(IProtocol protocol, byte[] packet, byte[] processed)
         {
             MemoryStream found = new MemoryStream();
             protocol.Add(new MemoryStream(new byte[] { 0x01, 0x02 }.Concat(packet).ToArray()));
@@ -72,6 +72,11 @@ namespace Advanced.Communication.Tests
 
             Assert.True(protocol.Find(ref damaged));
             Assert.False(protocol.ProcessPacket(ref damaged));
+
+            MemoryStream tooShort = new MemoryStream();
+            tooShort.Write(new byte[] { packet[0], 0x01, packet[packet.Length - 1] });
+
+            Assert.False(protocol.ProcessPacket(ref tooShort));
         }
     }
 }

@@ -296,6 +296,12 @@ namespace Advanced.Communication.Packet
 
             bool valid = true;
 
+            // A packet too short to hold a CRC is invalid.
+            if (buffer.Length < 2)
+            {
+                return false;
+            }
+
             data_buffer.Write(buffer.ToArray(), 0, Convert.ToUInt16(buffer.Length - 2));
             if (frame == FrameType.CommsFrame)
             {

@@ -209,7 +209,12 @@ namespace Advanced.Communication.Protocol.Advanced
 
             bool valid = true;
 
-             // With fewer than two bytes, Length - 2 is negative and Convert.ToUInt16 throws.
+            // A packet too short to hold a CRC is invalid.
+            if (buffer.Length < 2)
+            {
+                return false;
+            }
+
              data_buffer.Write(buffer.ToArray(), 0, Convert.ToUInt16(buffer.Length - 2));
            
                 crc = new Crc(new DataCrc(data_buffer));         
