@@ -15,29 +15,34 @@ namespace Advanced.Communication.Tests
             return buffer;
         }
 
+        private static void AssertFindsAndRemoves(PacketProcessing processing, byte[] packet, PacketProcessing.FrameType frameType)
+        {
+            MemoryStream found = new MemoryStream();
+
+            Assert.True(processing.Find(ref found));
+            Assert.Equal(packet, found.ToArray());
+            Assert.Equal(frameType, processing.DataFrameType);
+
+            processing.Remove((ushort)found.Length);
+        }
+
         [Fact]
-        public void Find_TakesCommsFrameFirst_ThenNetworkFrame()
+        public void Find_TakesFramesInTheOrderTheyCame_EachEndingAtItsOwnEndMarker()
         {
             PacketProcessing processing = new PacketProcessing();
-            MemoryStream found = new MemoryStream();
+            byte[] question = (byte[])TestPackets.CommsPacket.Clone();
+            question[question.Length - 1] = 0xFD;
             processing.Add(new MemoryStream(TestPackets.NetworkPacket));
+            processing.Add(new MemoryStream(question));
             processing.Add(new MemoryStream(TestPackets.CommsPacket));
 
-            Assert.True(processing.Find(ref found));
-            Assert.Equal(TestPackets.CommsPacket, found.ToArray());
-            Assert.Equal(PacketProcessing.FrameType.CommsFrame, processing.DataFrameType);
+            AssertFindsAndRemoves(processing, TestPackets.NetworkPacket, PacketProcessing.FrameType.NetworkFrame);
+            AssertFindsAndRemoves(processing, question, PacketProcessing.FrameType.CommsFrame);
+            AssertFindsAndRemoves(processing, TestPackets.CommsPacket, PacketProcessing.FrameType.CommsFrame);
 
-            processing.Remove((ushort)found.Length);
-            processing.Add(new MemoryStream(TestPackets.NetworkPacket));
-            found = new MemoryStream();
+            MemoryStream none = new MemoryStream();
 
-            Assert.True(processing.Find(ref found));
-            Assert.Equal(TestPackets.NetworkPacket, found.ToArray());
-            Assert.Equal(PacketProcessing.FrameType.NetworkFrame, processing.DataFrameType);
-
-            processing.Remove((ushort)found.Length);
-
-            Assert.False(processing.Find(ref found));
+            Assert.False(processing.Find(ref none));
             Assert.Equal(PacketProcessing.FrameType.InvalidFrame, processing.DataFrameType);
         }
 

@@ -118,8 +118,8 @@ namespace Advanced.Communication.Packet
         }
 
         /// <summary>
-        /// SOM is searched first; SON is tried only when no SOM is buffered, so a comms frame
-        /// anywhere takes priority over an earlier network frame.
+        /// The earlier of SOM and SON starts the frame, and the earlier of EOA and EOQ after it
+        /// ends it, so frames are taken in the order they came.
         /// </summary>
         public bool Find(ref MemoryStream buffer)
         {
@@ -135,9 +135,11 @@ namespace Advanced.Communication.Packet
 
             FrameType frameType = FrameType.CommsFrame;
 
-            if (start_index == -1)
+            // A SON with no SOM ahead of it starts the frame.
+            int network_index = circular_buffer.Find(Convert.ToByte(Framing.SON));
+            if ((network_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.SOM), (UInt16)network_index) == start_index))
             {
-                start_index = circular_buffer.Find(Convert.ToByte(Framing.SON));
+                start_index = network_index;
                 frameType = FrameType.NetworkFrame;
             }
 
@@ -152,9 +154,11 @@ namespace Advanced.Communication.Packet
 
                 stop_index = circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOA), (UInt16)start_index);
 
-                if (stop_index == -1)
+                // An EOQ with no EOA ahead of it ends the frame.
+                int question_index = circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOQ), (UInt16)start_index);
+                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOA), (UInt16)question_index) == stop_index))
                 {
-                    stop_index = circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOQ), (UInt16)start_index);
+                    stop_index = question_index;
                 }
 
                 if (stop_index != -1)

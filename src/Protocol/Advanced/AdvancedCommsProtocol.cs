@@ -43,7 +43,7 @@ namespace Advanced.Communication.Protocol.Advanced
 
         /// <summary>
         /// Searches for the first SOM and moves the tail onto it, dropping any bytes ahead of it,
-        /// then looks for EOA, then EOQ, from that point.
+        /// then looks for the earlier of EOA and EOQ from that point.
         /// </summary>
         public bool Find(ref MemoryStream buffer)
         {
@@ -65,9 +65,11 @@ namespace Advanced.Communication.Protocol.Advanced
 
                 stop_index = circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)start_index);
 
-                if (stop_index == -1)
+                // An EOQ with no EOA ahead of it ends the frame.
+                int question_index = circular_buffer.Find(Convert.ToByte(Framing.EOQ), (UInt16)start_index);
+                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)question_index) == stop_index))
                 {
-                    stop_index = circular_buffer.Find(Convert.ToByte(Framing.EOQ), (UInt16)start_index);
+                    stop_index = question_index;
                 }
 
                 if (stop_index != -1)
