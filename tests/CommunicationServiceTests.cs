@@ -86,17 +86,22 @@ namespace Advanced.Communication.Tests
         }
 
         [Fact]
-        public void Connect_WithNothingAtCom3_ReportsFailure()
+        public void Connect_WithNothingAtCom3_ReportsFailure_ThenConnectsOnceThePanelIsThere()
         {
             service.Connect();
 
             Assert.False(connection.Success);
             Assert.False(service.IsCommunicating);
+
+            ConnectToPanel();
         }
 
         [Fact]
         public void Disconnect_ClosesLine_AndCompletesOk()
         {
+            // A service that never connected has nothing to close.
+            new CommunicationService(new CommunicationServiceSimulation()).Dispose();
+
             ConnectToPanel();
             service.Disconnect();
 

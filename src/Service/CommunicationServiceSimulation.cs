@@ -97,8 +97,8 @@ namespace Advanced.Communication.Service
 
         public CommunicationServiceSimulation()
         {
-            // The channel is fixed at construction; Disconnect sets it to null, so this instance
-            // cannot reconnect afterwards.
+            // The channel is made at construction; Disconnect sets it to null, and the next Connect
+            // makes it again.
             comms_channel = CommunicationRouter.GetChannel("COM3", TCommsChannel.COMMS_SERIAL);
             messageInQueue = new Queue<MemoryStream>();
             messageOutQueue = new Queue<object>();
@@ -119,6 +119,7 @@ namespace Advanced.Communication.Service
         /// </summary>
         public void Connect()
         {
+            if (comms_channel == null) comms_channel = CommunicationRouter.GetChannel("COM3", TCommsChannel.COMMS_SERIAL);
    
             AdvancedCommsProtocol protocol = new AdvancedCommsProtocol();
 
@@ -191,12 +192,20 @@ namespace Advanced.Communication.Service
         /// </summary>
         public void Disconnect()
         {
-            panelGateway.OnMessageReceived -= new OnMessageReceivedHandler(PanelMessageReceived);
-            panelGateway.Disconnect();
-            panelGateway.Dispose();
+            // No gateway exists before the first Connect.
+            if (panelGateway != null)
+            {
+                panelGateway.OnMessageReceived -= new OnMessageReceivedHandler(PanelMessageReceived);
+                panelGateway.Disconnect();
+                panelGateway.Dispose();
+            }
 
 
-            messageInQueue.Clear();
+            // Under the lock, so the MessageIn thread never takes from a queue being cleared.
+            lock (inQueueLock)
+            {
+                messageInQueue.Clear();
+            }
             messageOutQueue.Clear();
 
 
@@ -246,10 +255,11 @@ namespace Advanced.Communication.Service
                 {
                     lock (inQueueLock)
                     {
-                        packet = messageInQueue.Dequeue();
+                        // The count may have dropped to zero since it was read outside the lock.
+                        messageInQueue.TryDequeue(out packet);
                     }
 
-                    if (OnProcessMessage != null)
+                    if ((packet != null) && (OnProcessMessage != null))
                     {
                         OnProcessMessage.Invoke(this, packet);
                     }
