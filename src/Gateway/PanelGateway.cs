@@ -334,7 +334,7 @@ namespace Advanced.Communication.Gateway
         }
 
         /// <summary>
-        /// The timer is stopped here, so no OnConnectionLost follows.
+        /// The timer is stopped here, so no new timeout starts after it.
         /// </summary>
         public void Dispose()
         {
