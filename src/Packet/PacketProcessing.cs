@@ -107,8 +107,6 @@ namespace Advanced.Communication.Packet
 
         public void Add(MemoryStream buffer)
         {
-            byte[] b = buffer.ToArray();
-
             circular_buffer.Add(buffer);
         }
 

@@ -30,8 +30,6 @@ namespace Advanced.Communication.Protocol.Advanced
 
         public void Add(MemoryStream buffer)
         {
-            byte[] b = buffer.ToArray();
-
             circular_buffer.Add(buffer);
         }
 
