@@ -192,7 +192,7 @@ namespace Advanced.Communication.Packet
                 if (b >= Convert.ToByte(PacketProcessing.Framing.STUFF))
                 {
                     framed_buffer.WriteByte(Convert.ToByte(PacketProcessing.Framing.STUFF));
-                    framed_buffer.WriteByte(Convert.ToByte((PacketProcessing.Framing)((b - 250))));
+                    framed_buffer.WriteByte(Convert.ToByte(b - Convert.ToByte(PacketProcessing.Framing.STUFF)));
                 }
                 else
                 {

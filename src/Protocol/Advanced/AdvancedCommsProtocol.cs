@@ -100,7 +100,7 @@ namespace Advanced.Communication.Protocol.Advanced
                 if (b >= Convert.ToByte(Framing.STUFF))
                 {
                     framed_buffer.WriteByte(Convert.ToByte(Framing.STUFF));
-                    framed_buffer.WriteByte(Convert.ToByte((Framing)((b - 250))));
+                    framed_buffer.WriteByte(Convert.ToByte(b - Convert.ToByte(Framing.STUFF)));
                 }
                 else
                 {

@@ -86,7 +86,7 @@ namespace Advanced.Communication.Protocol.Advanced
                 {
                     framed_buffer.WriteByte(Convert.ToByte(Framing.STUFF));
                     // Same stuffing as the comms protocol: 251 is sent as 250, 1.
-                    framed_buffer.WriteByte(Convert.ToByte((Framing)((b - 250))));
+                    framed_buffer.WriteByte(Convert.ToByte(b - Convert.ToByte(Framing.STUFF)));
                 }
                 else
                 {
