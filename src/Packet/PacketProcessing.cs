@@ -150,11 +150,11 @@ namespace Advanced.Communication.Packet
                 }
 
 
-                stop_index = circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOA), (UInt16)start_index);
+                stop_index = circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)start_index);
 
                 // An EOQ with no EOA ahead of it ends the frame.
-                int question_index = circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOQ), (UInt16)start_index);
-                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Advanced.Communication.Packet.PacketProcessing.Framing.EOA), (UInt16)question_index) == stop_index))
+                int question_index = circular_buffer.Find(Convert.ToByte(Framing.EOQ), (UInt16)start_index);
+                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)question_index) == stop_index))
                 {
                     stop_index = question_index;
                 }
@@ -288,7 +288,7 @@ namespace Advanced.Communication.Packet
         public bool IsValid(MemoryStream buffer,PacketProcessing.FrameType frame)
         {
             MemoryStream data_buffer = new MemoryStream();
-            Advanced.Checksum.Crc crc = null;
+            Crc crc = null;
 
             //Calculate the crc of the prepared buffer
             //Comms Protocol uses DataCrc
@@ -307,11 +307,11 @@ namespace Advanced.Communication.Packet
             data_buffer.Write(buffer.ToArray(), 0, Convert.ToUInt16(buffer.Length - 2));
             if (frame == FrameType.CommsFrame)
             {
-                crc = new Advanced.Checksum.Crc(new Advanced.Checksum.DataCrc(data_buffer));
+                crc = new Crc(new DataCrc(data_buffer));
             }
             else if (frame == FrameType.NetworkFrame)
             {
-                crc = new Advanced.Checksum.Crc(new Advanced.Checksum.CCITTCrc(data_buffer));
+                crc = new Crc(new CCITTCrc(data_buffer));
             }
             buffer.Position = buffer.Length - 2;
             crc_byte0 = Convert.ToByte(buffer.ReadByte());            
