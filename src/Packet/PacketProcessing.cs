@@ -249,7 +249,7 @@ namespace Advanced.Communication.Packet
             MemoryStream unstuffed_buffer = new MemoryStream();
 
             byte b;
-            bool first = false;
+            bool after_stuff = false;
 
             for (i = 0; i < buffer.Length; i++)
             {
@@ -259,17 +259,17 @@ namespace Advanced.Communication.Packet
 
                 if (b == Convert.ToByte(PacketProcessing.Framing.STUFF))
                 {
-                    first = true;
+                    after_stuff = true;
                 }
                 else if (b < Convert.ToByte(PacketProcessing.Framing.STUFF))
                 {
-                    if (first)
+                    if (after_stuff)
                     {
                         b += Convert.ToByte(PacketProcessing.Framing.STUFF);
                     }
 
                     unstuffed_buffer.WriteByte(b);
-                    first = false;
+                    after_stuff = false;
                 }
                  
 

@@ -135,7 +135,7 @@ namespace Advanced.Communication.Protocol.Advanced
             MemoryStream unstuffed_buffer = new MemoryStream();
 
             byte b;
-            bool first = false;
+            bool after_stuff = false;
 
             for (i = 0; i < buffer.Length; i++)
             {
@@ -145,17 +145,17 @@ namespace Advanced.Communication.Protocol.Advanced
 
                 if (b == Convert.ToByte(Framing.STUFF))
                 {
-                    first = true;
+                    after_stuff = true;
                 }
                 else if (b < Convert.ToByte(Framing.STUFF))
                 {
-                    if (first)
+                    if (after_stuff)
                     {
                         b += Convert.ToByte(Framing.STUFF);
                     }
 
                     unstuffed_buffer.WriteByte(b);
-                    first = false;
+                    after_stuff = false;
                 }
 
 
