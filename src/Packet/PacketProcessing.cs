@@ -9,7 +9,7 @@ using System.IO;
 namespace Advanced.Communication.Packet
 {
     /// <summary>
-    /// Handles Framing, UnFraming, StuffING, UnSTUFFING, CRC Checking and CRC Appending
+    /// Handles framing, unframing, stuffing, unstuffing, CRC checking and CRC appending
     /// </summary>
     public class PacketProcessing
     {
