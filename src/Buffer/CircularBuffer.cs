@@ -65,9 +65,17 @@ namespace Advanced.Buffer
         /// </summary>
         public int Find(byte value, ushort start)
         {
+            return FindEither(value, value, start);
+        }
+
+        /// <summary>
+        /// As Find, for whichever of value and other_value comes first.
+        /// </summary>
+        public int FindEither(byte value, byte other_value, ushort start)
+        {
             for (ushort i = start; i != head; i = Next(i))
             {
-                if (ring[i] == value)
+                if ((ring[i] == value) || (ring[i] == other_value))
                 {
                     return i;
                 }

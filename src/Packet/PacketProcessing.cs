@@ -129,15 +129,12 @@ namespace Advanced.Communication.Packet
             // found.
             dataFrameType = FrameType.InvalidFrame;
 
-            start_index = circular_buffer.Find(Convert.ToByte(Framing.SOM));
+            start_index = circular_buffer.FindEither(Convert.ToByte(Framing.SOM), Convert.ToByte(Framing.SON), circular_buffer.Tail.Value);
 
             FrameType frameType = FrameType.CommsFrame;
 
-            // A SON with no SOM ahead of it starts the frame.
-            int network_index = circular_buffer.Find(Convert.ToByte(Framing.SON));
-            if ((network_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.SOM), (UInt16)network_index) == start_index))
+            if ((start_index != -1) && (start_index == circular_buffer.Find(Convert.ToByte(Framing.SON))))
             {
-                start_index = network_index;
                 frameType = FrameType.NetworkFrame;
             }
 
@@ -150,14 +147,7 @@ namespace Advanced.Communication.Packet
                 }
 
 
-                stop_index = circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)start_index);
-
-                // An EOQ with no EOA ahead of it ends the frame.
-                int question_index = circular_buffer.Find(Convert.ToByte(Framing.EOQ), (UInt16)start_index);
-                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)question_index) == stop_index))
-                {
-                    stop_index = question_index;
-                }
+                stop_index = circular_buffer.FindEither(Convert.ToByte(Framing.EOA), Convert.ToByte(Framing.EOQ), (UInt16)start_index);
 
                 if (stop_index != -1)
                 {

@@ -61,14 +61,7 @@ namespace Advanced.Communication.Protocol.Advanced
                 }
 
 
-                stop_index = circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)start_index);
-
-                // An EOQ with no EOA ahead of it ends the frame.
-                int question_index = circular_buffer.Find(Convert.ToByte(Framing.EOQ), (UInt16)start_index);
-                if ((question_index != -1) && (circular_buffer.Find(Convert.ToByte(Framing.EOA), (UInt16)question_index) == stop_index))
-                {
-                    stop_index = question_index;
-                }
+                stop_index = circular_buffer.FindEither(Convert.ToByte(Framing.EOA), Convert.ToByte(Framing.EOQ), (UInt16)start_index);
 
                 if (stop_index != -1)
                 {
